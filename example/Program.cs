@@ -5,6 +5,7 @@ using System.IO;
 using DuplicateFinder;
 using log4net;
 using log4net.Config;
+using QLicense;
 
 namespace Example
 {
@@ -49,6 +50,12 @@ namespace Example
             {
                 Console.WriteLine("{0}  {1}  Cached {2}", row["Hash"], row["Path"], row["Cached"]);
             }
+
+            // The licence is only shown here; it does not gate the scan.
+            DuplicateFinderLicense.DuplicateFinderLicense license = new DuplicateFinderLicense.DuplicateFinderLicense();
+            LicenseStatus status = license.DoExtraValidation(out string message);
+            Console.WriteLine("Licence {0}: {1}", status, message);
+            Console.WriteLine(license.ToText());
 
             return 0;
         }
