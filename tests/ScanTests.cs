@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using DuplicateFinder;
 using log4net;
 using Xunit;
@@ -77,10 +78,12 @@ namespace DuplicateFinder.Tests
             string b = Write(Path.Combine("sub", "b.txt"), "same");
             Write("c.txt", "unique");
             Write("d.exe", "same");
+            Write("e.EXE", "same");
 
             DataTable result = NewScanner().GetDuplicates(folder);
 
             Assert.Equal(new[] { a, b }, Paths(result));
+            Assert.All(result.Rows.Cast<DataRow>(), r => Assert.Equal(false, r["Delete"]));
             Assert.Equal(new[] { "Delete", "Name", "Path", "Hash", "Cached" }, result.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
         }
 
@@ -135,6 +138,39 @@ namespace DuplicateFinder.Tests
 
             Assert.Equal(Convert.ToHexString(SHA256.HashData(bytes)), hash);
             Assert.Equal(string.Empty, message);
+
+            Assert.Equal(string.Empty, Duplicates.GetHashFromFile(Path.Combine(folder, "missing.txt"), Algorithms.SHA256, out message));
+            Assert.NotEmpty(message);
+        }
+
+        [Fact]
+        public void StopEndsEachScanAndProgressIsReported()
+        {
+            Write("a.txt", "same");
+            Write(Path.Combine("sub", "b.txt"), "same");
+            Duplicates duplicates = NewScanner();
+            duplicates.GetDuplicates(folder);
+            List<DuplicateScanProgressArgs> stops = new List<DuplicateScanProgressArgs>();
+            int progress = 0;
+            duplicates.ProgressEvent += (sender, e) => Interlocked.Increment(ref progress);
+            duplicates.StopEvent += (sender, e) =>
+            {
+                stops.Add(e);
+                // Wait past one tick of the 2 s progress timer.
+                Thread.Sleep(2500);
+            };
+            duplicates.StopRequested = true;
+
+            DataTable stopped = duplicates.GetDuplicates(folder);
+
+            Assert.Empty(stopped.Rows);
+            DuplicateScanProgressArgs stop = Assert.Single(stops);
+            Assert.Equal("Total Files: 0, Scanned Files 0", stop.ToString());
+            Assert.True(progress > 0);
+
+            duplicates.GetDuplicates(folder);
+
+            Assert.Equal(2, stops.Count);
         }
     }
 }

@@ -58,8 +58,11 @@ namespace DuplicateFinder
         public DataTable GetDuplicates(string startFrom, bool rescan = false)
         {
             // Reset on every call so a scan of a non-NTFS drive never inherits the flag from an
-            // earlier NTFS scan.
+            // earlier NTFS scan, and each scan starts its own stop and counters.
             this.IsNTFS = false;
+            this.Stopping = false;
+            this.TotalCount = 0;
+            this.CurrentCount = 0;
             this.Scanning = true;
 
             try
@@ -132,14 +135,15 @@ namespace DuplicateFinder
                 if (StopRequested)
                 {
                     log.Warn("Stop Requested in GetAllFiles");
-                    // Stopping makes StopEvent fire only once per instance, however many files are
-                    // visited after the request.
+                    // Stopping makes StopEvent fire only once per scan, in whichever stage sees the
+                    // request first; the listing adds no more files.
                     if (!Stopping)
                     {
                         this.Stopping = true;
                         DuplicateScanProgressArgs arg = new DuplicateScanProgressArgs(CurrentCount, TotalCount);
                         StopEvent?.Invoke(this, arg);
                     }               
+                    return listOfFiles;
                 }
 
                 TotalCount++;
@@ -148,6 +152,11 @@ namespace DuplicateFinder
 
             foreach (string subfolder in Directory.GetDirectories(folder))
             {
+                if (StopRequested)
+                {
+                    break;
+                }
+
                 // A subfolder that cannot be read is logged and skipped, so one denied folder does
                 // not end the whole walk. An exception from the start folder itself is not caught
                 // here.
@@ -182,7 +191,7 @@ namespace DuplicateFinder
             DataTable dt = new DataTable();
             // Column order matters: the rows added below pass their values by position in this
             // order.
-            dt.Columns.Add("Delete", typeof(string));
+            dt.Columns.Add("Delete", typeof(bool));
             dt.Columns.Add("Name", typeof(string));
             dt.Columns.Add("Path", typeof(string));
             dt.Columns.Add("Hash", typeof(string));
@@ -214,6 +223,7 @@ namespace DuplicateFinder
                             DuplicateScanProgressArgs arg = new DuplicateScanProgressArgs(CurrentCount, TotalCount);
                             StopEvent?.Invoke(this, arg);
                         }                    
+                        break;
                     }
 
                     CurrentCount++;
@@ -223,9 +233,8 @@ namespace DuplicateFinder
                     bool gotCachedHash = false;
                     Guid fileGUID = Guid.Empty;
 
-                    // The comparison is case-sensitive, so ".EXE" or ".Dll" are not matched by
-                    // this list.
-                    if (!exMask.Contains(ext))
+                    // The comparison ignores case, so ".EXE" or ".Dll" are skipped too.
+                    if (!exMask.Contains(ext, StringComparer.OrdinalIgnoreCase))
                     {
                         log.Debug(string.Format("Checking : {0}", file));
 
@@ -423,8 +432,6 @@ namespace DuplicateFinder
                                 }
                             }
 
-                            // The Delete column is typed string, so false is stored as the text
-                            // "False".
                             dt.Rows.Add(new object[] { false, Path.GetFileName(file), Path.GetFullPath(file), hash, gotCachedHash });
                         }
                         catch (Exception ex)
@@ -490,13 +497,13 @@ namespace DuplicateFinder
         public static string GetHashFromFile(string fileName, HashAlgorithm algorithm, out string message)
         {
             string hash = string.Empty;
-            // Reading Length throws for a missing file before the try, so that exception reaches
-            // the caller.
-            FileInfo fi = new FileInfo(fileName);
-            long size = fi.Length;
 
             try
             {
+                // Reading Length throws for a missing file, which comes back through message.
+                FileInfo fi = new FileInfo(fileName);
+                long size = fi.Length;
+
                 // Files over 2,000,000,000 bytes are streamed through a 60 KB buffer (61,440
                 // bytes), because a single byte array cannot hold more than about 2 GB. Smaller
                 // files are read into memory in one go.
