@@ -132,17 +132,9 @@ namespace DuplicateFinder
 
             foreach (string file in Directory.GetFiles(folder))
             {
-                if (StopRequested)
+                // After a stop request the listing adds no more files.
+                if (IsStopping("GetAllFiles"))
                 {
-                    log.Warn("Stop Requested in GetAllFiles");
-                    // Stopping makes StopEvent fire only once per scan, in whichever stage sees the
-                    // request first; the listing adds no more files.
-                    if (!Stopping)
-                    {
-                        this.Stopping = true;
-                        DuplicateScanProgressArgs arg = new DuplicateScanProgressArgs(CurrentCount, TotalCount);
-                        StopEvent?.Invoke(this, arg);
-                    }               
                     return listOfFiles;
                 }
 
@@ -152,7 +144,7 @@ namespace DuplicateFinder
 
             foreach (string subfolder in Directory.GetDirectories(folder))
             {
-                if (StopRequested)
+                if (IsStopping("GetAllFiles"))
                 {
                     break;
                 }
@@ -214,15 +206,8 @@ namespace DuplicateFinder
 
                 foreach (string file in files)
                 {
-                    if (StopRequested)
+                    if (IsStopping("GetData"))
                     {
-                        log.Warn("Stop Requested in GetData");
-                        if (!Stopping)
-                        {
-                            this.Stopping = true;
-                            DuplicateScanProgressArgs arg = new DuplicateScanProgressArgs(CurrentCount, TotalCount);
-                            StopEvent?.Invoke(this, arg);
-                        }                    
                         break;
                     }
 
@@ -527,6 +512,30 @@ namespace DuplicateFinder
             }
 
             return hash;
+        }
+
+        /// <summary>
+        /// Tells whether a stop was requested, and on the first call of a scan that sees it fires
+        /// StopEvent.
+        /// </summary>
+        private bool IsStopping(string stage)
+        {
+            if (StopRequested)
+            {
+                log.Warn(string.Format("Stop Requested in {0}", stage));
+                // Stopping makes StopEvent fire only once per scan, in whichever stage sees the
+                // request first.
+                if (!Stopping)
+                {
+                    this.Stopping = true;
+                    DuplicateScanProgressArgs arg = new DuplicateScanProgressArgs(CurrentCount, TotalCount);
+                    StopEvent?.Invoke(this, arg);
+                }
+
+                return true;
+            }
+
+            return false;
         }
 
         /// <summary>
