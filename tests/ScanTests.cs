@@ -156,8 +156,11 @@ namespace DuplicateFinder.Tests
             duplicates.StopEvent += (sender, e) =>
             {
                 stops.Add(e);
-                // Wait past one tick of the 2 s progress timer.
-                Thread.Sleep(2500);
+                // The first stop waits past one tick of the 2 s progress timer.
+                if (stops.Count == 1)
+                {
+                    Thread.Sleep(2500);
+                }
             };
             duplicates.StopRequested = true;
 
