@@ -79,6 +79,9 @@ namespace DuplicateFinder.Tests
             Write("c.txt", "unique");
             Write("d.exe", "same");
             Write("e.EXE", "same");
+            // Two files held open by another handle cannot be read, so neither has a hash.
+            using FileStream x = File.Open(Write("x.txt", "one"), FileMode.Open, FileAccess.Read, FileShare.None);
+            using FileStream y = File.Open(Write("y.txt", "two"), FileMode.Open, FileAccess.Read, FileShare.None);
 
             DataTable result = NewScanner().GetDuplicates(folder);
 

@@ -90,7 +90,18 @@ namespace DuplicateFinder
             // stopped before returning.
             timer.Start();
 
-            DataTable dt = GetData(startFrom, rescan);
+            DataTable dt;
+            try
+            {
+                dt = GetData(startFrom, rescan);
+            }
+            catch
+            {
+                // A start folder that cannot be read ends the scan here, so the timer stops too.
+                timer.Stop();
+                this.Scanning = false;
+                throw;
+            }
 
             DataTable dtSorted;
 
@@ -356,7 +367,7 @@ namespace DuplicateFinder
                         try
                         {
                             // Runs only when the database had no hash. If the stream exists, its
-                            // text replaces the hash just computed. Otherwise the computed hash is
+                            // text replaces the hash just computed. Otherwise a computed hash is
                             // written to a new stream so it can be read back on a later scan.
                             if (!gotCachedHash && IsNTFS)
                             { 
@@ -373,7 +384,7 @@ namespace DuplicateFinder
                                     gotCachedHash = true;
                                     log.Debug("This file has ADS data present");
                                 }
-                                else
+                                else if (!string.IsNullOrEmpty(hash))
                                 {
                                     try
                                     {
@@ -417,7 +428,12 @@ namespace DuplicateFinder
                                 }
                             }
 
-                            dt.Rows.Add(new object[] { false, Path.GetFileName(file), Path.GetFullPath(file), hash, gotCachedHash });
+                            // A file that could not be hashed is left out, so unreadable files
+                            // never match each other on an empty hash.
+                            if (!string.IsNullOrEmpty(hash))
+                            {
+                                dt.Rows.Add(new object[] { false, Path.GetFileName(file), Path.GetFullPath(file), hash, gotCachedHash });
+                            }
                         }
                         catch (Exception ex)
                         {
