@@ -46,7 +46,7 @@ namespace DuplicateFinder
             StopRequested = false;
             Stopping = false;
             Scanning = false;
-            timer.Elapsed += new ElapsedEventHandler(FireProgressEvent);
+            timer.Elapsed += FireProgressEvent;
         }
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace DuplicateFinder
 
             // Every processed file gets one history row tying it to ScanGUID, so the files seen by
             // a scan can be listed later.
-            string cs = "INSERT INTO history(date, scan_id, file_id) VALUES(@date, @scanid, @fileid)";
+            string insertHistory = "INSERT INTO history(date, scan_id, file_id) VALUES(@date, @scanid, @fileid)";
 
             using (SQLiteConnection connection = new SQLiteConnection(ConnString))
             {
@@ -250,8 +250,7 @@ namespace DuplicateFinder
                                     {
                                         // GetValues fills only as many slots as the array holds,
                                         // so the array length has to match the selected columns.
-                                        int fieldCount = 2;
-                                        string[] values = new string[fieldCount];
+                                        string[] values = new string[2];
                                         reader.Read();
                                         reader.GetValues(values);
                                         hash = values[0];
@@ -277,8 +276,7 @@ namespace DuplicateFinder
                                 {
                                     if (reader.HasRows)
                                     {
-                                        int fieldCount = 1;
-                                        string[] values = new string[fieldCount];
+                                        string[] values = new string[1];
                                         reader.Read();
                                         reader.GetValues(values);
                                         hash = values[0];
@@ -410,12 +408,11 @@ namespace DuplicateFinder
 
                             // Add this record to the history table
                             string sqlTimeStamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
-                            string g = ScanGUID.ToString();
 
-                            using (SQLiteCommand command = new SQLiteCommand(cs, connection))
+                            using (SQLiteCommand command = new SQLiteCommand(insertHistory, connection))
                             {
                                 command.Parameters.AddWithValue("@date", sqlTimeStamp);
-                                command.Parameters.AddWithValue("@scanid", g);
+                                command.Parameters.AddWithValue("@scanid", ScanGUID.ToString());
                                 command.Parameters.AddWithValue("@fileid", fileGUID.ToString());
 
                                 if (command.ExecuteNonQuery() >= 1)
@@ -470,8 +467,8 @@ namespace DuplicateFinder
                 checksumSha256 = GetHashFromFile(fileName, Algorithms.SHA256, out msg);
                 log.Debug(string.Format("{0} : {1}", fileName, checksumSha256));
                 // Counts as success only when a hash came back and no error message was set.
-                ok = string.IsNullOrWhiteSpace(checksumSha256) ? false : true;
-                ok = string.IsNullOrWhiteSpace(msg) ? ok : false;
+                ok = !string.IsNullOrWhiteSpace(checksumSha256);
+                ok = ok && string.IsNullOrWhiteSpace(msg);
 
                 if (!string.IsNullOrWhiteSpace(msg))
                 {
