@@ -14,9 +14,9 @@ namespace DuplicateFinder
         /// <summary>
         /// The first argument is the number of files scanned, the second the total found.
         /// </summary>
-        public DuplicateScanProgressArgs(int numberOfFilesUploaded, int totalNumberOfFiles)
+        public DuplicateScanProgressArgs(int numberOfFilesScanned, int totalNumberOfFiles)
         {
-            this.NumberOfFilesScanned = numberOfFilesUploaded;
+            this.NumberOfFilesScanned = numberOfFilesScanned;
             this.TotalNumberOfFiles = totalNumberOfFiles;
         }
 
